@@ -30,7 +30,7 @@ namespace Dalsalix.Zalvalor.Workflow.CommandHandlers
 
             // This runs separately from the set rules below, so item errors and set errors are
             // reported together.
-            RuleFor(model => model.Activities).SetCollectionValidator(activityDtoValidator);
+            RuleForEach(model => model.Activities).SetValidator(activityDtoValidator);
 
             // The set checks run in order and stop at the first failure. A batch with two starts
             // never reports duplicate ids.

@@ -36,7 +36,7 @@ namespace Dalsalix.Zalvalor.Workflow.CommandHandlers
 
             // Each action in the collection is also checked by the injected per-item validator, on
             // top of the collection-wide rules below.
-            RuleFor(model => model.ActivityActions).SetCollectionValidator(activityActionDtoValidator);
+            RuleForEach(model => model.ActivityActions).SetValidator(activityActionDtoValidator);
 
             RuleFor(model => model.ActivityActions)
                 .Must(HaveUniqueActivityItemIds)

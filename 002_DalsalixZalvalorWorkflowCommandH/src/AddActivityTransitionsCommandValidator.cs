@@ -32,7 +32,7 @@ namespace Dalsalix.Zalvalor.Workflow.CommandHandlers
                     .WithMessage("Workflow id does not exist");
 
             // Each transition is also checked by the injected per-item validator.
-            RuleFor(model => model.ActivityTransitions).SetCollectionValidator(activityTransitionDtoValidator);
+            RuleForEach(model => model.ActivityTransitions).SetValidator(activityTransitionDtoValidator);
 
             RuleFor(model => model.ActivityTransitions)
                 .Must(HaveUniqueActivityItemIds)

@@ -10,7 +10,7 @@ namespace Dalsalix.Zalvalor.Workflow.CommandHandlers
         /// </summary>
         public AddInstanceSecurityCommandValidator(WorkflowInstanceSecurityValidator workflowInstanceSecurityDtoValidator)
         {
-            RuleFor(model => model.WorkflowInstanceSecurities).SetCollectionValidator(workflowInstanceSecurityDtoValidator);
+            RuleForEach(model => model.WorkflowInstanceSecurities).SetValidator(workflowInstanceSecurityDtoValidator);
         }
     }
 }

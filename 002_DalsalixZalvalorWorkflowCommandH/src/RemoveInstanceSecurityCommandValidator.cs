@@ -10,7 +10,7 @@ namespace Dalsalix.Zalvalor.Workflow.CommandHandlers
         /// </summary>
         public RemoveInstanceSecurityCommandValidator(WorkflowInstanceSecurityValidator workflowInstanceSecurityDtoValidator)
         {
-            RuleFor(model => model.WorkflowInstanceSecurities).SetCollectionValidator(workflowInstanceSecurityDtoValidator);
+            RuleForEach(model => model.WorkflowInstanceSecurities).SetValidator(workflowInstanceSecurityDtoValidator);
         }
     }
 }

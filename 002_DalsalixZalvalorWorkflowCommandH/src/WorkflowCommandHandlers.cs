@@ -338,22 +338,4 @@ namespace Dalsalix.Zalvalor.Workflow.CommandHandlers
             return commandResponse;
         }
     }
-
-    public class AddActivityActionsCommand
-    {
-        public string ActivityId { get; set; }
-        public IEnumerable<ActivityActionDto> ActivityActions { get; set; }
-
-        /// <summary>
-        /// Sets every action's ActivityId to this command's ActivityId, overwriting any value the
-        /// action already had. A null ActivityActions list throws here.
-        /// </summary>
-        public void SetActivityId()
-        {
-            foreach (var activityActionDto in ActivityActions)
-            {
-                activityActionDto.ActivityId = ActivityId;
-            }
-        }
-    }
 }

@@ -13,6 +13,10 @@ namespace Dalsalix.Zalvalor.Workflow.Infrastructure
         /// <summary>
         /// This is the last activity of a workflow
         /// </summary>
-        End
+        End,
+        /// <summary>
+        /// Entering this activity marks the instance's inserted records as completed
+        /// </summary>
+        Estimation
     }
 }
