@@ -1,3 +1,4 @@
+using System.IO;
 using Dalsalix.AppSuite.DataDefination.Core;
 
 namespace Dalsalix.Zalvalor.Workflow.Domain
@@ -14,16 +15,17 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
         public string EntryAssemblyName { get; set; }
 
         /// <summary>
-        /// For root "R", tenant "T", package "P" and entry "E.dll" this gives R\T\P\E.dll.
+        /// For root "R", tenant "T", package "P" and entry "E.dll" this gives R/T/P/E.dll, joined with
+        /// the platform's directory separator.
         /// </summary>
         public string GetEntryAssemblyPath(string assemblyRootDirectory)
         {
-            return $"{assemblyRootDirectory}\\{TenantId}\\{PackageName}\\{EntryAssemblyName}";
+            return Path.Combine(assemblyRootDirectory, TenantId, PackageName, EntryAssemblyName);
         }
 
         public string GetAssemblyDirectory(string assemblyRootDirectory)
         {
-            return $"{assemblyRootDirectory}\\{TenantId}\\{PackageName}";
+            return Path.Combine(assemblyRootDirectory, TenantId, PackageName);
         }
     }
 }

@@ -31,8 +31,8 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
             var temporaryAssembliesDirectory = workflowAssembly.GetAssemblyDirectory(temporaryAssemblyRootDirectory);
             var entryAssemblyFilePath = workflowAssembly.GetEntryAssemblyPath(assemblyRootDirectory);
             // Per-tenant base folders that the package folders must stay inside.
-            var tenantDirectory = $"{assemblyRootDirectory}\\{workflowAssembly.TenantId}";
-            var temporaryTenantDirectory = $"{temporaryAssemblyRootDirectory}\\{workflowAssembly.TenantId}";
+            var tenantDirectory = Path.Combine(assemblyRootDirectory, workflowAssembly.TenantId);
+            var temporaryTenantDirectory = Path.Combine(temporaryAssemblyRootDirectory, workflowAssembly.TenantId);
 
             // PackageName and EntryAssemblyName come from the entity and could contain relative
             // segments, so every resolved path is checked before files are touched.
@@ -75,10 +75,10 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
         /// </summary>
         private static bool IsWithinDirectory(string path, string directory)
         {
-            var basePath = Path.GetFullPath(directory + "\\");
+            var basePath = Path.GetFullPath(directory + Path.DirectorySeparatorChar);
             // Trimming lets a path equal to the directory itself fail, since the base keeps its
             // separator.
-            var fullPath = Path.GetFullPath(path).TrimEnd('\\');
+            var fullPath = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar);
             return fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
         }
     }
