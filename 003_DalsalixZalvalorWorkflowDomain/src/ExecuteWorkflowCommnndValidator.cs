@@ -48,12 +48,12 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
         private async Task<bool> NotBeAtFinishedState(string workflowInstenceId, CancellationToken cancellationToken)
         {
             var workflowInstence = await workflowRepository.GetWorkflowInstenceByIdAsync(workflowInstenceId);
-            return workflowInstence.CurrentState != Constants.End;
+            return workflowInstence.CurrentState.Value != Constants.End.Value;
         }
 
         /// <summary>
-        /// Access is granted if either list matches. An empty list counts as a match, so an
-        /// activity with no roles listed is open to every caller even when user ids are set.
+        /// Access is granted if either list matches. An activity with neither roles nor user ids
+        /// listed is open to every caller.
         /// </summary>
         private async Task<bool> HavePrivilegesToExecute(string workflowInstenceId, CancellationToken cancellationToken)
         {
@@ -61,10 +61,10 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
             var currentActivity = await workflowRepository.GetActivityByIdAsync(workflowInstence.CurrentActivityId);
             // Role matching uses Contains on the context roles, so it follows that collection's
             // own comparison; user ids are matched ignoring case.
-            bool workflowSecurityContextHasRoleToExecute = (currentActivity.RolesRequireToExecute.Any() == false) ||
+            bool workflowSecurityContextHasRoleToExecute = (currentActivity.RolesRequireToExecute.Any() == false && currentActivity.UserIdsRequireToExecute.Any() == false) ||
                                                       (currentActivity.RolesRequireToExecute.Any(roleRequireToExecute => workflowSecurityContext.Roles.Contains(roleRequireToExecute)));
 
-            bool workflowSecurityContextHasUserToExecute = (currentActivity.UserIdsRequireToExecute.Any() == false) ||
+            bool workflowSecurityContextHasUserToExecute =
                                   (currentActivity.UserIdsRequireToExecute.Any(uid => uid.Equals(workflowSecurityContext.UserId, StringComparison.InvariantCultureIgnoreCase)));
 
             var havePrivilegesToExecute = workflowSecurityContextHasRoleToExecute || workflowSecurityContextHasUserToExecute;

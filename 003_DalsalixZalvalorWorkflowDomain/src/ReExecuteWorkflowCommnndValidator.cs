@@ -40,13 +40,13 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
         }
 
         /// <summary>
-        /// Compares the current state against Constants.End with !=, so the result depends on how
-        /// the state type defines equality.
+        /// Compares the current state's Value with Constants.End's, since a stored instance never
+        /// holds that very object.
         /// </summary>
         private async Task<bool> NotBeAtFinishedState(string workflowInstenceId, CancellationToken cancellationToken)
         {
             var workflowInstence = await this.workflowRepository.GetWorkflowInstenceByIdAsync(workflowInstenceId);
-            return workflowInstence.CurrentState != Constants.End;
+            return workflowInstence.CurrentState.Value != Constants.End.Value;
         }
 
         /// <summary>
