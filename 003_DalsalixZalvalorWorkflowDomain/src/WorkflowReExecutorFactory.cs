@@ -70,6 +70,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
 			var actionInstencesTobeExecuted = GetActionInstencesToBeExecuted(activityToBeExecuted);
 			workflowExecutionContext.SetActivityActions(actionInstencesTobeExecuted);
 			workflowExecutionContext.SetWorkflowSecurityContext(this.workflowSecurityContext);
+			workflowExecutionContext.SetCurrentActivityType(activityToBeExecuted.ActivityType);
 			return workflowExecutionContext;
 		}
 

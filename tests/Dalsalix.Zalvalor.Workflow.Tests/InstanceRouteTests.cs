@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Dalsalix.AppSuite.PDS.DataStructures;
 using Dalsalix.AppSuite.PDS.Queries;
 using Dalsalix.Zalvalor.PlatformDataService.Driver;
+using Dalsalix.Zalvalor.Workflow.Infrastructure;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -60,10 +61,12 @@ namespace Dalsalix.Zalvalor.Workflow.Tests
             var updatedLog = await Service.Repository.GetExecutedInstanceActivityLog(instanceId, definition.Id("review"));
             Assert.Equal(reviewLog.ItemId, updatedLog.ItemId);
             Assert.True(updatedLog.LastUpdateDate > reviewLog.LastUpdateDate);
+            Assert.Equal(ActivityType.Start, updatedLog.ActivityType);
             Assert.Equal(definition.Id("estimate"), (await Service.Repository.GetWorkflowInstenceByIdAsync(instanceId)).CurrentActivityId);
 
             Service.Accepted(await ReRun("review", Decision("rejected")));
             Assert.Equal(JTokenType.Null, (await PdsRecord(instanceId))["Amount"].Type);
+            Assert.Equal(ActivityType.Start, (await Service.Repository.GetExecutedInstanceActivityLog(instanceId, definition.Id("review"))).ActivityType);
             Assert.False(await Service.Repository.IsAnExecutedActivity(instanceId, definition.Id("record")));
             Assert.Equal(definition.Id("close"), (await Service.Repository.GetWorkflowInstenceByIdAsync(instanceId)).CurrentActivityId);
         }
