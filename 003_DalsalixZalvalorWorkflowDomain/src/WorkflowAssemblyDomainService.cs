@@ -56,10 +56,10 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
             }
 
             var workflowAssemblySaved = await workflowRepository.CreateWorkflowAssemblyAsync(workflowAssembly);
-            // If the record can't be saved, the files are removed even though the assembly stays
-            // registered.
+            // If the record can't be saved, the assembly is unregistered and its files removed.
             if (!workflowAssemblySaved)
             {
+                assemblyRepository.UnregisterAssembly(workflowAssembly.ItemId);
                 ZipArchiveService.RemoveExtractedZipArchive(assembliesDirectory);
                 ZipArchiveService.RemoveExtractedZipArchive(temporaryAssembliesDirectory);
                 return false;

@@ -55,10 +55,14 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
 
         /// <summary>
         /// Drops everything up to and including the first '/'. For example, "pkg/bin/a.dll" becomes
-        /// "bin/a.dll". An entry with no '/' makes IndexOf return -1, and Substring then throws.
+        /// "bin/a.dll". An entry with no '/' has no root to drop and is kept as it is.
         /// </summary>
         private static string RemoveRoot(string zipEntryPath)
         {
+            if (zipEntryPath.IndexOf("/") < 0)
+            {
+                return zipEntryPath;
+            }
             var root = zipEntryPath.Substring(0, zipEntryPath.IndexOf("/"));
             root = $"{root}/";
             return zipEntryPath.Substring(root.Length);
