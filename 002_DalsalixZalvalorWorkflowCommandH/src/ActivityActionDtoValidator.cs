@@ -43,8 +43,12 @@ namespace Dalsalix.Zalvalor.Workflow.CommandHandlers
             CancellationToken cancellationToken)
         {
             // The DTO carries only ActivityId, so the workflow, and through it the assembly list,
-            // is reached through the stored activity. The activity must already exist.
+            // is reached through the stored activity. An unknown activity fails the rule.
             var activityOfTheAction = await workflowRepository.GetActivityByIdAsync(activityActionDto.ActivityId);
+            if (activityOfTheAction == null)
+            {
+                return false;
+            }
 
             var workflowAssemblies = workflowRepository.GetWorkflowAssembliesByWorkflowId(activityOfTheAction.WorkflowId);
 

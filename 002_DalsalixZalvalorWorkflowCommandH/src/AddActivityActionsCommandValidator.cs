@@ -68,7 +68,7 @@ namespace Dalsalix.Zalvalor.Workflow.CommandHandlers
         /// <summary>
         /// Looks up the activity and its workflow's assemblies from the first action's ActivityId
         /// only, so all actions are treated as belonging to that one activity. Returns false for an
-        /// empty collection.
+        /// empty collection or an unknown activity.
         /// </summary>
         private async Task<bool> BeDecoratedWithAllowedStateClassTypePassingTheirActivityStateClassType(IEnumerable<ActivityActionDto> activityActions, CancellationToken cancellationToken)
         {
@@ -78,6 +78,10 @@ namespace Dalsalix.Zalvalor.Workflow.CommandHandlers
             }
             var firstActivityActionDto = activityActions.First();
             var activityOfTheActions = await workflowRepository.GetActivityByIdAsync(firstActivityActionDto.ActivityId);
+            if (activityOfTheActions == null)
+            {
+                return false;
+            }
 
             var workflowAssemblies = workflowRepository.GetWorkflowAssembliesByWorkflowId(activityOfTheActions.WorkflowId);
             var workflowAssemblyIds = workflowAssemblies.Select(wa => wa.ItemId);

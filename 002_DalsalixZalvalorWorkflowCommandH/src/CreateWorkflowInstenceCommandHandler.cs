@@ -55,11 +55,12 @@ namespace Dalsalix.Zalvalor.Workflow.CommandHandlers
 
             var startupActivitySet = await workflowInstenceDomainService.SetInstenceStartupActivity(workflowInstence);
 
-            // A failed startup step only records an error; creation still goes ahead, so an
-            // instance can be stored with an empty CurrentActivityId.
+            // A failed startup step records an error and stores no instance, since one without a
+            // current activity could never progress.
             if (!startupActivitySet)
             {
                 commandResponse.SetError("Startup Activity", "Error setting startup activity");
+                return commandResponse;
             }
 
             var workflowCreated =  await workflowInstenceDomainService.CreateWorkflowInstence(workflowInstence);

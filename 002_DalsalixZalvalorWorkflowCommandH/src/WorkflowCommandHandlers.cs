@@ -250,15 +250,20 @@ namespace Dalsalix.Zalvalor.Workflow.CommandHandlers
             }
 
 
-            var newWorkflowInstanceCreated = await workflowRepository.CreateWorkflowInstenceAsync(newWorkflowInstance);
+            // Nothing further is done once a step fails, and the response then carries an error.
+            var newWorkflowInstanceCreated = currentInstanceSecurityUpdated && await workflowRepository.CreateWorkflowInstenceAsync(newWorkflowInstance);
             // Activity logs are copied after the new instance is created, so the copies point at
             // an instance that already exists.
-            var instanceActivitiesCopied = await CopyWorkflowInstanceActivityLogs(command);
+            var instanceActivitiesCopied = newWorkflowInstanceCreated && await CopyWorkflowInstanceActivityLogs(command);
             var commandResponse = new SubmitWorkflowInstenceCommandResponse()
             {
                 NewWorkflowId = command.NewWorkflowId,
                 CurrentWorkflowId = currentWorkflowInstance.WorkflowId
             };
+            if (!instanceActivitiesCopied)
+            {
+                commandResponse.SetError("Workflow Instance", "Error submitting workflow instance");
+            }
             return commandResponse;
         }
 

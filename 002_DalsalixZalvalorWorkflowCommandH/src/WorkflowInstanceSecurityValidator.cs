@@ -41,8 +41,8 @@ namespace Dalsalix.Zalvalor.Workflow.CommandHandlers
                 .MustAsync(BeValidUserExecutors)
                 .WithMessage("One or more of the users are invalid");
 
-            // This rule sits apart from the existence rule, so it still runs when the id is
-            // missing or unknown.
+            // This rule sits apart from the existence rule, so it still runs, and fails, when the
+            // id is missing or unknown.
             RuleFor(w => w.WorkflowInstanceId)
                 .MustAsync(HavePreviledgeToAddInstanceSecurity)
                 .WithMessage("Current user is not allowed to add security to this workflow instance");
@@ -55,6 +55,10 @@ namespace Dalsalix.Zalvalor.Workflow.CommandHandlers
         private async Task<bool> HavePreviledgeToAddInstanceSecurity(string workflowInstanceId, CancellationToken cancellationToken)
         {
             var workflowInstance = await workflowRepository.GetWorkflowInstenceByIdAsync(workflowInstanceId);
+            if (workflowInstance == null)
+            {
+                return false;
+            }
             var allowedToAddInstanceSecurity = workflowInstance.UserIdsRequireToExecute.Contains(workflowSecurityContext.UserId) ||
                                                 workflowInstance.RolesAllowedToExecute.Any(x => workflowSecurityContext.Roles.Contains(x));
             return allowedToAddInstanceSecurity; 

@@ -55,6 +55,7 @@ namespace Dalsalix.Zalvalor.Workflow.Tests
             await definition.DefineThroughActivities();
 
             Service.Refused(await definition.AddActions("review", "SamplePlugin.UnknownAction"), "Action class not found in the workflow assemblies");
+            Service.Refused(await definition.AddActions("unknown", "SamplePlugin.DecisionAction"), "Activity item id does not exist");
             Service.Accepted(await definition.AddActions("review", "SamplePlugin.DecisionAction"));
             Service.Accepted(await definition.AddActions("record", Definition.PdsActivityAction));
             Assert.Equal("SamplePlugin.DecisionAction", Service.Repository.GetActivityActionsByActivityIdAsync(definition.Id("review")).Single().ActionClassName);
@@ -80,6 +81,8 @@ namespace Dalsalix.Zalvalor.Workflow.Tests
             Service.Accepted(answer);
             Assert.Equal((definition.Id("review"), "START"), ((string)answer.Body["currentActivityId"], (string)answer.Body["currentState"]["value"]));
             Service.Refused(await definition.CreateInstance(definition.Id("other"), "wf-unknown"), "Workflow id not found");
+            Service.Accepted(await definition.CreateSchema(definition.Id("no-activities"), definition.Id("no-activities")));
+            Service.Refused(await definition.CreateInstance(definition.Id("other"), definition.Id("no-activities")), "Error setting startup activity");
         }
 
         public void Dispose()

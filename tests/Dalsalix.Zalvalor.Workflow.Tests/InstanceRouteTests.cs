@@ -96,6 +96,7 @@ namespace Dalsalix.Zalvalor.Workflow.Tests
             Service.Accepted(await Submit(newInstanceId, new string[0], new[] { "u-ada" }));
 
             Service.Refused(await Security("AddInstanceSecurity", newInstanceId, new[] { "u-nobody" }), "One or more of the users are invalid");
+            Service.Refused(await Security("AddInstanceSecurity", definition.Id("unknown"), new[] { "u-bob" }), "Workflow instance id does not exist");
             Service.Accepted(await Security("AddInstanceSecurity", newInstanceId, new[] { "u-bob" }, new[] { "approver" }));
             var instance = await Service.Repository.GetWorkflowInstenceByIdAsync(newInstanceId);
             Assert.Equal(new[] { "approver" }, instance.RolesAllowedToExecute);
