@@ -84,7 +84,8 @@ namespace Dalsalix.Zalvalor.Workflow.Infrastructure
                 if (currentEntityDataContext == null)
                 {
                     // Also adds the new context to DataContext, so a later run of this step
-                    // updates the record instead of inserting it again.
+                    // updates the record instead of inserting it again; a failed insert or connect
+                    // takes it out again.
                     EntityDataContext entityDataContext =  this.AddEntityRequiredProperties(workflowExecutionContext, entity, out string modifiedWithEntityRequiredProperties);
                     
                     // insert it and connect it
@@ -99,6 +100,7 @@ namespace Dalsalix.Zalvalor.Workflow.Infrastructure
                     bool insertSucceseed = ((ExternalResponse)insertResponse).HttpStatusCode == System.Net.HttpStatusCode.OK && insertResponse.StatusCode.Equals(0);
                     if (!insertSucceseed)
                     {
+                        workflowExecutionContext.DataContext.RemoveAll(dc => dc.Value == entityDataContext);
                         // First() throws if the service returns no error messages.
                         return ValidationResults.Create("Entities", insertResponse.ErrorMessages.First());
                     }
@@ -123,6 +125,7 @@ namespace Dalsalix.Zalvalor.Workflow.Infrastructure
 
                     if (!connected)
                     {
+                        workflowExecutionContext.DataContext.RemoveAll(dc => dc.Value == entityDataContext);
                         return ValidationResults.Create("Connectiing to entities", connectResponse.ErrorMessages.First());
                     }
                 }
@@ -310,9 +313,12 @@ namespace Dalsalix.Zalvalor.Workflow.Infrastructure
                                                                                             .Where(dc => dc is EntityDataContext)
                                                                                             .Cast<EntityDataContext>();
 
-                // Assumes a context exists for every entity; a null context throws when its ItemId
-                // is read below.
+                // An entity without a context was never stored, so there is nothing to revert.
                 EntityDataContext currentEntityDataContext = entityDataContexts.SingleOrDefault(edc => edc.EntityName.Equals(entity.EntityName, StringComparison.InvariantCultureIgnoreCase));
+                if (currentEntityDataContext == null)
+                {
+                    continue;
+                }
 
 
                 var getConnectionsQuery = new GetConnectionsQuery

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Threading.Tasks;
 using Dalsalix.Zalvalor.Workflow.Domain;
 using Dalsalix.Zalvalor.Workflow.Infrastructure;
 using Xunit;
@@ -44,6 +46,16 @@ namespace Dalsalix.Zalvalor.Workflow.Tests
             Assert.Throws<NotSupportedException>(() => state.SetWorkflowState(StateBase.Failed));
             state.SetWorkflowState(new StateBase("success"));
             Assert.Equal("SUCCESS", state.State.Value);
+        }
+
+        [Fact]
+        public async Task RevokeLeavesAnEntityThatWasNeverStored()
+        {
+            var context = new WorkflowExecutionContext();
+            context.SetEntities(new[] { new Entity { EntityName = "Order", JsonString = "{\"Amount\":10}" } });
+            context.SetDataContext(new List<KeyValuePair<string, object>>());
+
+            Assert.True(await new PdsActivityAction().Revoke(context));
         }
 
         private static Stream Zip(string entryName)
