@@ -8,7 +8,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
     {
         /// <summary>
         /// Wipes and recreates the target first, so no files from an earlier package remain. Each
-        /// entry's first path segment is dropped, and the contents land directly in the target.
+        /// entry's top folder, if it has one, is dropped, and the contents land directly in the target.
         /// </summary>
         public static void ExtractZipArchiveStreamTo(Stream zipArchiveStream, string extractionDirectory)
         {
