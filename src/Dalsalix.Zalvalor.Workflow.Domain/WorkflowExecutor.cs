@@ -33,12 +33,10 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
 
             if (executionResult.IsValid)
             {
-                // DataContext is cast to List, so the context must hold a List instance or this
-                // throws InvalidCastException.
                 WorkflowInstence workflowInstence = new WorkflowInstence
                 {
                     ItemId = this.workflowExecutionContext.WorkflowItemId,
-                    DataContext = (List<KeyValuePair<string, object>>)this.workflowExecutionContext.DataContext,
+                    DataContext = this.workflowExecutionContext.DataContext,
                     CurrentState = this.workflowExecutionContext.WorkflowState.State,
                     LastUpdateDate = DateTime.UtcNow,
                     LastUpdatedBy = this.workflowSecurityContext.UserId,
@@ -75,7 +73,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
                     RequestPayload = this.workflowExecutionContext.RequestPayload,
                     FromActivityId = this.workflowExecutionContext.ActivityId,
                     ToActivityId = workflowInstence.CurrentActivityId,
-                    DataContext = (List<KeyValuePair<string, object>>)this.workflowExecutionContext.DataContext,
+                    DataContext = this.workflowExecutionContext.DataContext,
                     ActivityType = this.workflowExecutionContext.CurrentActivityType
                 };
 
@@ -96,7 +94,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
 
                 if (nextActivity.ActivityType == ActivityType.Estimation)
                 {
-                    await this.workflowRepository.MarkEntitiesAsComplited((List<KeyValuePair<string, object>>)this.workflowExecutionContext.DataContext);
+                    await this.workflowRepository.MarkEntitiesAsComplited(this.workflowExecutionContext.DataContext);
                 }
             }
             return executionResult;

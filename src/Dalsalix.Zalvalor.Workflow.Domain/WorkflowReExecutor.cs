@@ -50,7 +50,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
 				var workflowInstence = new WorkflowInstence
 				{
 					ItemId = workflowExecutionContext.WorkflowItemId,
-					DataContext = (List<KeyValuePair<string, object>>)workflowExecutionContext.DataContext,
+					DataContext = workflowExecutionContext.DataContext,
 					CurrentState = workflowExecutionContext.WorkflowState.State,
 					LastUpdateDate = DateTime.UtcNow,
 					LastUpdatedBy = workflowSecurityContext.UserId,
@@ -133,7 +133,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
 						RequestPayload = workflowExecutionContext.RequestPayload,
 						FromActivityId = workflowExecutionContext.ActivityId,
 						ToActivityId = workflowInstence.CurrentActivityId,
-						DataContext = (List<KeyValuePair<string, object>>)workflowExecutionContext.DataContext,
+						DataContext = workflowExecutionContext.DataContext,
 						ActivityType = workflowExecutionContext.CurrentActivityType
 					};
 
@@ -160,7 +160,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
 						RequestPayload = workflowExecutionContext.RequestPayload,
 						FromActivityId = workflowExecutionContext.ActivityId,
 						ToActivityId = workflowInstence.CurrentActivityId,
-						DataContext = (List<KeyValuePair<string, object>>)workflowExecutionContext.DataContext,
+						DataContext = workflowExecutionContext.DataContext,
 						ActivityType = workflowExecutionContext.CurrentActivityType
 					};
 

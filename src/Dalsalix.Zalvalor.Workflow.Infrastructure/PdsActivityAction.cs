@@ -4,7 +4,6 @@ using Newtonsoft.Json.Linq;
 using Dalsalix.AppSuite.PDS.Commands;
 using Dalsalix.AppSuite.PDS.DataStructures;
 using Dalsalix.AppSuite.PDS.Queries;
-using Dalsalix.Zalvalor.HttpResponse;
 using Dalsalix.Zalvalor.Infrastructure;
 using Dalsalix.Zalvalor.PlatformDataService.Driver;
 using System;
@@ -97,7 +96,7 @@ namespace Dalsalix.Zalvalor.Workflow.Infrastructure
                     
                     var insertResponse = await this.platformDataServiceClient.Insert(insertCommand, workflowExecutionContext.WorkflowSecurityContext.OauthBearerToken);
                     // Success needs both HTTP 200 and a zero service status code.
-                    bool insertSucceseed = ((ExternalResponse)insertResponse).HttpStatusCode == System.Net.HttpStatusCode.OK && insertResponse.StatusCode.Equals(0);
+                    bool insertSucceseed = insertResponse.HttpStatusCode == System.Net.HttpStatusCode.OK && insertResponse.StatusCode.Equals(0);
                     if (!insertSucceseed)
                     {
                         workflowExecutionContext.DataContext.RemoveAll(dc => dc.Value == entityDataContext);
@@ -121,7 +120,7 @@ namespace Dalsalix.Zalvalor.Workflow.Infrastructure
 
                     var connectResponse = await this.platformDataServiceClient.Connect(connectCommand, workflowExecutionContext.WorkflowSecurityContext.OauthBearerToken);
 
-                    bool connected = ((ExternalResponse)connectResponse).HttpStatusCode == System.Net.HttpStatusCode.OK && connectResponse.StatusCode.Equals(0);
+                    bool connected = connectResponse.HttpStatusCode == System.Net.HttpStatusCode.OK && connectResponse.StatusCode.Equals(0);
 
                     if (!connected)
                     {
@@ -150,9 +149,9 @@ namespace Dalsalix.Zalvalor.Workflow.Infrastructure
 
                     var getConnectionResponse = await this.platformDataServiceClient.GetConnections(getConnectionsQuery, workflowExecutionContext.WorkflowSecurityContext.OauthBearerToken);
                     // A 200 reply carrying an external error text still counts as a failure.
-                    if (((ExternalResponse)getConnectionResponse).HttpStatusCode != System.Net.HttpStatusCode.OK || !string.IsNullOrWhiteSpace(((ExternalResponse)getConnectionResponse).ExternalError))
+                    if (getConnectionResponse.HttpStatusCode != System.Net.HttpStatusCode.OK || !string.IsNullOrWhiteSpace(getConnectionResponse.ExternalError))
                     {
-                        return ValidationResults.Create("Error in getting connection", ((ExternalResponse)getConnectionResponse).ExternalError);
+                        return ValidationResults.Create("Error in getting connection", getConnectionResponse.ExternalError);
                     }
 
                     // apply changes
@@ -167,7 +166,7 @@ namespace Dalsalix.Zalvalor.Workflow.Infrastructure
 
                     var updateResponse = await this.platformDataServiceClient.Update(updateCommand, workflowExecutionContext.WorkflowSecurityContext.OauthBearerToken);
 
-                    bool updateSucceseed = ((ExternalResponse)updateResponse).HttpStatusCode == System.Net.HttpStatusCode.OK && updateResponse.StatusCode.Equals(0);
+                    bool updateSucceseed = updateResponse.HttpStatusCode == System.Net.HttpStatusCode.OK && updateResponse.StatusCode.Equals(0);
                     if (!updateSucceseed)
                     {
                         return ValidationResults.Create("Entities", updateResponse.ErrorMessages.First());
@@ -201,7 +200,7 @@ namespace Dalsalix.Zalvalor.Workflow.Infrastructure
                 foreach (var connection in connections)
                 {
                     var connectResponse = await this.platformDataServiceClient.Connect(connection, workflowExecutionContext.WorkflowSecurityContext.OauthBearerToken);
-                    bool connectSucceseed = ((ExternalResponse)connectResponse).HttpStatusCode == System.Net.HttpStatusCode.OK && connectResponse.StatusCode.Equals(0);
+                    bool connectSucceseed = connectResponse.HttpStatusCode == System.Net.HttpStatusCode.OK && connectResponse.StatusCode.Equals(0);
                     if (!connectSucceseed)
                     {
                         return ValidationResults.Create("Connections", connectResponse.ErrorMessages.First());
@@ -337,7 +336,7 @@ namespace Dalsalix.Zalvalor.Workflow.Infrastructure
                 };
 
                 var getConnectionResponse = await this.platformDataServiceClient.GetConnections(getConnectionsQuery, workflowExecutionContext.WorkflowSecurityContext.OauthBearerToken);
-                if (((ExternalResponse)getConnectionResponse).HttpStatusCode != System.Net.HttpStatusCode.OK || !string.IsNullOrWhiteSpace(((ExternalResponse)getConnectionResponse).ExternalError))
+                if (getConnectionResponse.HttpStatusCode != System.Net.HttpStatusCode.OK || !string.IsNullOrWhiteSpace(getConnectionResponse.ExternalError))
                 {
                     return false;
                 }
@@ -352,7 +351,7 @@ namespace Dalsalix.Zalvalor.Workflow.Infrastructure
 
                 var updateResponse = await this.platformDataServiceClient.Update(updateCommand, workflowExecutionContext.WorkflowSecurityContext.OauthBearerToken);
 
-                bool updateSucceseed = ((ExternalResponse)updateResponse).HttpStatusCode == System.Net.HttpStatusCode.OK && updateResponse.StatusCode.Equals(0);
+                bool updateSucceseed = updateResponse.HttpStatusCode == System.Net.HttpStatusCode.OK && updateResponse.StatusCode.Equals(0);
                 if (!updateSucceseed)
                 {
                     return false;
