@@ -56,8 +56,7 @@ namespace Dalsalix.Zalvalor.Workflow.CommandHandlers
             // in.
             var workflowAssemblyIds = workflowAssemblies.Select(wa => wa.ItemId);
 
-            var actionClassExistsIntheWorkflowAssemblies = assemblyRepository.TypeExistsForName<IActivityAction>(actionClassName, workflowAssemblyIds);
-            return actionClassExistsIntheWorkflowAssemblies;
+            return assemblyRepository.TypeExistsForName<IActivityAction>(actionClassName, workflowAssemblyIds);
         }
 
         /// <summary>

@@ -56,8 +56,7 @@ namespace Dalsalix.Zalvalor.Workflow.CommandHandlers
 
             var workflowAssemblyIds = workflowAssemblies.Select(wa => wa.ItemId);
 
-            var stateExistsInTheAddedAssemblies = assemblyRepository.TypeExistsForName<StateBase>(stateClassName, workflowAssemblyIds);
-            return stateExistsInTheAddedAssemblies;
+            return assemblyRepository.TypeExistsForName<StateBase>(stateClassName, workflowAssemblyIds);
         }
 
         private async Task<bool> BeValidAgainstExecutorsRequireRole(string[] rolesAllowedToExecute, CancellationToken cancellationToken)

@@ -47,8 +47,7 @@ namespace Dalsalix.Zalvalor.Workflow.CommandHandlers
         /// </summary>
         private async Task<bool> BeAnExistingActivityItemId(string activityId, CancellationToken cancellationToken)
         {
-            var activityItemIdExists = await workflowRepository.ActivitytemIdExistsAsync(activityId);
-            return activityItemIdExists;
+            return await workflowRepository.ActivitytemIdExistsAsync(activityId);
         }
     }
 }

@@ -43,8 +43,7 @@ namespace Dalsalix.Zalvalor.Workflow.CommandHandlers
 
         private async Task<bool> BeAnExistingWorkflowItemId(string workflowId, CancellationToken cancellationToken)
         {
-            var workflowItemIdExists = await workflowRepository.WorkflowItemIdExistsAsync(workflowId);
-            return workflowItemIdExists;
+            return await workflowRepository.WorkflowItemIdExistsAsync(workflowId);
         }
 
         /// <summary>
@@ -70,17 +69,12 @@ namespace Dalsalix.Zalvalor.Workflow.CommandHandlers
         private bool NeedOnlyOneActivityToBeSetAsStart(IEnumerable<ActivityDto> activityDtos)
         {
             // Zero starts fails as well as two or more.
-            bool onlyOneActivityIsStart = activityDtos.Count(a => a.ActivityType == ActivityType.Start).Equals(1);
-
-            return onlyOneActivityIsStart;
+            return activityDtos.Count(a => a.ActivityType == ActivityType.Start).Equals(1);
         }
 
         private bool NeedOneOrMoreActivitiesToBeSetAsEnd(IEnumerable<ActivityDto> activityDtos)
         {
-            // The variable name says start, but this counts End activities.
-            bool oneOrMoreActivityIsStart = activityDtos.Count(a => a.ActivityType == ActivityType.End) >= 1;
-
-            return oneOrMoreActivityIsStart;
+            return activityDtos.Count(a => a.ActivityType == ActivityType.End) >= 1;
         }
     }
 }

@@ -118,8 +118,7 @@ namespace Dalsalix.Zalvalor.Workflow.CommandHandlers
 
         private async Task<bool> BeAnExistingActivityItemId(string activityItemId, CancellationToken cancellationToken)
         {
-            var activityItemIdExists = await workflowRepository.ActivitytemIdExistsAsync(activityItemId);
-            return activityItemIdExists;
+            return await workflowRepository.ActivitytemIdExistsAsync(activityItemId);
         }
     }
 

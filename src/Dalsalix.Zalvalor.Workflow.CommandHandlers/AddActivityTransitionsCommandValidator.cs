@@ -88,8 +88,7 @@ namespace Dalsalix.Zalvalor.Workflow.CommandHandlers
 
         private async Task<bool> BeAnExistingWorkflowItemId(string workflowItemId, CancellationToken cancellationToken)
         {
-            var workflowItemIdExists = await workflowRepository.WorkflowItemIdExistsAsync(workflowItemId);
-            return workflowItemIdExists;
+            return await workflowRepository.WorkflowItemIdExistsAsync(workflowItemId);
         }
     }
 

@@ -29,8 +29,7 @@ namespace Dalsalix.Zalvalor.Workflow.CommandHandlers
 
         private async Task<bool> IsWorkflowInstanceIdExist(string workflowInstenceId, CancellationToken cancellationToken)
         {
-            var workflowInstenceExists = await workflowRepository.WorkflowInstenceExistsAsync(workflowInstenceId);
-            return workflowInstenceExists;
+            return await workflowRepository.WorkflowInstenceExistsAsync(workflowInstenceId);
         }
         /// <summary>
         /// Returns the opposite of IsWorkflowInstanceIdExist for the same id. A given id can only

@@ -65,8 +65,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
         {
             var rootDependencyPath = ConfigurationManager.AppSettings["TemporaryAssemblyRootDirectory"];
             var entryAssemblyPath = workflowAssembly.GetEntryAssemblyPath(rootDependencyPath);
-            var entryAssemblyExists = File.Exists(entryAssemblyPath);
-            return entryAssemblyExists;
+            return File.Exists(entryAssemblyPath);
         }
 
         /// <summary>
@@ -90,8 +89,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
 
         private async Task<bool> BeAnExistingWorkflowId(string workflowItemId, CancellationToken cancellationToken)
         {
-            var workflowExists = await workflowRepository.WorkflowItemIdExistsAsync(workflowItemId);
-            return workflowExists;
+            return await workflowRepository.WorkflowItemIdExistsAsync(workflowItemId);
         }
     }
 }

@@ -49,8 +49,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
 
         private async Task<bool> BeAnExistingWorkflowId(string workflowItemId, CancellationToken cancellationToken)
         {
-            var workflowExists = await workflowRepository.WorkflowItemIdExistsAsync(workflowItemId);
-            return workflowExists;
+            return await workflowRepository.WorkflowItemIdExistsAsync(workflowItemId);
         }
     }
 }

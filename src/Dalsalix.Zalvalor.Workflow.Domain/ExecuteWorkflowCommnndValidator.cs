@@ -67,8 +67,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
             bool workflowSecurityContextHasUserToExecute =
                                   (currentActivity.UserIdsRequireToExecute.Any(uid => uid.Equals(workflowSecurityContext.UserId, StringComparison.InvariantCultureIgnoreCase)));
 
-            var havePrivilegesToExecute = workflowSecurityContextHasRoleToExecute || workflowSecurityContextHasUserToExecute;
-            return havePrivilegesToExecute;
+            return workflowSecurityContextHasRoleToExecute || workflowSecurityContextHasUserToExecute;
         }
 
         /// <summary>
@@ -90,8 +89,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
 
         private async Task<bool> BeAnExistingWorkflowInstenceId(string workflowInstenceId, CancellationToken cancellationToken)
         {
-            var workflowInstenceExists = await workflowRepository.WorkflowInstenceExistsAsync(workflowInstenceId);
-            return workflowInstenceExists;
+            return await workflowRepository.WorkflowInstenceExistsAsync(workflowInstenceId);
         }
     }
 }

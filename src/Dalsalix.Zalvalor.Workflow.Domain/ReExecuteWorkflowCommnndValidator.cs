@@ -35,8 +35,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
 
         private async Task<bool> BeAnExecutedActivity(ReExecuteWorkflowCommnnd reExecuteWorkflowCommnnd, string activityId, CancellationToken cancellationToken)
         {
-            var isAnExecutedActivity = await this.workflowRepository.IsAnExecutedActivity(reExecuteWorkflowCommnnd.WorkflowInstenceId, activityId);
-            return isAnExecutedActivity;
+            return await this.workflowRepository.IsAnExecutedActivity(reExecuteWorkflowCommnnd.WorkflowInstenceId, activityId);
         }
 
         /// <summary>
@@ -70,8 +69,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
             // access. Role matching is exact, user ids ignore case.
             var workflowSecurityContextHasRoleToExecute = hasRoleRequirement && currentActivity.RolesRequireToExecute.Any(roleRequireToExecute => this.workflowSecurityContext.Roles.Contains(roleRequireToExecute));
             var workflowSecurityContextHasUserToExecute = hasUserRequirement && currentActivity.UserIdsRequireToExecute.Any(uid => uid.Equals(this.workflowSecurityContext.UserId, StringComparison.InvariantCultureIgnoreCase));
-            var havePrivilegesToExecute = workflowSecurityContextHasRoleToExecute || workflowSecurityContextHasUserToExecute;
-            return havePrivilegesToExecute;
+            return workflowSecurityContextHasRoleToExecute || workflowSecurityContextHasUserToExecute;
         }
 
         /// <summary>
@@ -92,8 +90,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
 
         private async Task<bool> BeAnExistingWorkflowInstenceId(string workflowInstenceId, CancellationToken cancellationToken)
         {
-            var workflowInstenceExists = await this.workflowRepository.WorkflowInstenceExistsAsync(workflowInstenceId);
-            return workflowInstenceExists;
+            return await this.workflowRepository.WorkflowInstenceExistsAsync(workflowInstenceId);
         }
     }
 }

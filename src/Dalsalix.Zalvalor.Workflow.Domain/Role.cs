@@ -18,14 +18,13 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
         /// </summary>
         public static Role Create(string roleName, string itemId, string tenantId)
         {
-            var role = new Role
+            return new Role
             {
                 ItemId = itemId,
                 Language = "EN",
                 RoleName = roleName,
                 TenantId = tenantId
             };
-            return role;
         }
     }
 }

@@ -92,20 +92,19 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
         /// </summary>
         public static User CreateFromProfileUpdate(string userId, string displayName, string phoneNumber, string profileImageId)
         {
-            var user =  new User
+            return new User
             {
                 ItemId = userId,
                 DisplayName = displayName,
                 PhoneNumber = phoneNumber,
                 ProfileImageId = profileImageId
             };
-            return user;
         }
 
         public static User Create(string firstname, string lastname, string email, string password, string tenantid, string lang)
         {
 
-            var user = new User
+            return new User
             {
                 FirstName = firstname,
                 LastName = lastname,
@@ -114,8 +113,6 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
                 TenantId = tenantid,
                 Language = lang
             };
-
-            return user;
         }
 
         /// <summary>
@@ -124,7 +121,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
         /// </summary>
         public static User Create(string itemId, string userName, string password, string defaultPassword, string displayName, string phoneNumber, string email, bool active, bool emailVarified, string platform, string profileImageUrl, string createBy, string lastUpdatedBy, string tenantId, DateTime createDate, DateTime lastUpdateDate, bool userSignup)
         {
-            var user = new User
+            return new User
             {
                 Active = true,
                 CreateDate = createDate,
@@ -146,22 +143,19 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
                 Roles = new string[0],
                 UserSignup = userSignup
             };
-
-            return user;
         }
 
         public static User CreateEmail(string email)
         {
-            var user = new User
+            return new User
             {
                 Email = email
             };
-            return user;
         }
 
         public static User CreatePassword(string password,string userName, string tenantId, string userId)
         {
-            var user = new User
+            return new User
             {
                 Password = password,
                 UserName = userName,
@@ -169,7 +163,6 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
                 ItemId = userId
 
             };
-            return user;
         }
 
         public void ChangePassword(string newPassword)
@@ -211,7 +204,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
             var dateTimeNow = DateTime.UtcNow;
             var applicableItemId = Guid.NewGuid().ToString();
 
-            var user = new User
+            return new User
             {
                 Active = true,
                 CreateDate = dateTimeNow,
@@ -233,8 +226,6 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
                 UserSignup = true,
                 ExternalProviderUserId = externalProviderUserId
             };
-
-            return user;
         }
     }
 }

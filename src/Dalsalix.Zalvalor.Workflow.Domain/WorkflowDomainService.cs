@@ -19,8 +19,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
         /// </summary>
         public async Task<bool> CreateWorkflowSchema(Workflow workflow)
         {
-            var workflowCreated = await workflowRepository.CreateWorkflowAsync(workflow);
-            return workflowCreated;
+            return await workflowRepository.CreateWorkflowAsync(workflow);
         }
     }
 }

@@ -84,9 +84,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
 
             var workflowAssemblies = this.workflowRepository.GetWorkflowAssembliesByWorkflowId(activityToBeExecuted.WorkflowId);
             var workflowAssemblyIds = workflowAssemblies.Select(wa => wa.ItemId);
-            var actionInstencesToBeEecuted = this.assemblyRepository.GetActionInstencesByActionClassNames(actionsToBeExecuted, workflowAssemblyIds);
-
-            return actionInstencesToBeEecuted;
+            return this.assemblyRepository.GetActionInstencesByActionClassNames(actionsToBeExecuted, workflowAssemblyIds);
         }
     }
 }

@@ -17,8 +17,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
 
         public async Task<bool> CreateWorkflowInstenceActivityLog(WorkflowInstanceActivityLog workflowInstanceActivityLog)
         {
-            var result = await workflowRepository.SaveWorkflowInstanceActivityLog(workflowInstanceActivityLog);
-            return result;
+            return await workflowRepository.SaveWorkflowInstanceActivityLog(workflowInstanceActivityLog);
         }
 
         /// <summary>
@@ -26,8 +25,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
         /// </summary>
         public IEnumerable<WorkflowInstanceActivityLog> GetWorkflowInstanceLogsByInstnaceId(string workflowInstanceId)
         {
-            var logs = workflowRepository.GetWorkflowInstanceActivityLogsByInstanceId(workflowInstanceId);
-            return logs;
+            return workflowRepository.GetWorkflowInstanceActivityLogsByInstanceId(workflowInstanceId);
         }
     }
 }

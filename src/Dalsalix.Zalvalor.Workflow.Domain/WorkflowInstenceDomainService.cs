@@ -36,8 +36,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
             // The "owner" marker is resolved to the creating user here, at creation time.
             workflowInstence.UserIdsRequireToExecute = workflowInstence.IdsAllowedToRead = permissionInterprator.InterprateUserIds(permission);
 
-            var workflowInstenceCreated = await workflowRepository.CreateWorkflowInstenceAsync(workflowInstence);
-            return workflowInstenceCreated;
+            return await workflowRepository.CreateWorkflowInstenceAsync(workflowInstence);
         }
 
         /// <summary>
@@ -55,8 +54,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
 
         public async Task<WorkflowInstence> GetWorkflowInstance(string id)
         {
-            var workflowInstence = await workflowRepository.GetWorkflowInstenceByIdAsync(id);
-            return workflowInstence;
+            return await workflowRepository.GetWorkflowInstenceByIdAsync(id);
         }
 
         /// <summary>
@@ -67,8 +65,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
         {
             var activity = await workflowRepository.GetActivityByIdAsync(workflowInstence.CurrentActivityId);
             workflowInstence.ActivityType = activity.ActivityType;
-            var workflowInstanceUpdated = await workflowRepository.UpdateWorkflowInstenceAsync(workflowInstence);
-            return workflowInstanceUpdated;
+            return await workflowRepository.UpdateWorkflowInstenceAsync(workflowInstence);
         }
 
 
@@ -87,8 +84,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
             workflowInstance.RolesAllowedToExecute = workflowInstance.RolesAllowedToRead = combinedRoleExecutors.ToArray();
             workflowInstance.UserIdsRequireToExecute = workflowInstance.IdsAllowedToRead = combinedUserExecutors.ToArray();
 
-            var workflowInstenceUpdated = await workflowRepository.UpdateWorkflowInstenceSecurityAsync(workflowInstance);
-            return workflowInstenceUpdated;
+            return await workflowRepository.UpdateWorkflowInstenceSecurityAsync(workflowInstance);
         }
 
         /// <summary>
@@ -106,8 +102,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
             workflowInstance.RolesAllowedToExecute = workflowInstance.RolesAllowedToRead = combinedRoleExecutors.ToArray();
             workflowInstance.UserIdsRequireToExecute = workflowInstance.IdsAllowedToRead = combinedUserExecutors.ToArray();
 
-            var workflowInstenceUpdated = await workflowRepository.UpdateWorkflowInstenceSecurityAsync(workflowInstance);
-            return workflowInstenceUpdated;
+            return await workflowRepository.UpdateWorkflowInstenceSecurityAsync(workflowInstance);
         }
     }
 }

@@ -137,7 +137,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
 						ActivityType = workflowExecutionContext.CurrentActivityType
 					};
 
-					var activityLogSaved = await this.workflowRepository.SaveWorkflowInstanceActivityLog(workflowInstanceActivityLog);
+					await this.workflowRepository.SaveWorkflowInstanceActivityLog(workflowInstanceActivityLog);
 				}
 				else
 				{
@@ -164,7 +164,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
 						ActivityType = workflowExecutionContext.CurrentActivityType
 					};
 
-					var activityLogSaved = await this.workflowRepository.UpdateWorkflowInstanceActivityLog(workflowInstanceActivityLog);
+					await this.workflowRepository.UpdateWorkflowInstanceActivityLog(workflowInstanceActivityLog);
 				}
 			}
 
@@ -177,8 +177,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
 			var actionClassNamesToBeRevoked = activityActions.OrderBy(a => a.Order).Select(aa => aa.ActionClassName);
 			var workflowAssemblies = this.workflowRepository.GetWorkflowAssembliesByWorkflowId(workflowId);
 			var workflowAssemblyIds = workflowAssemblies.Select(wa => wa.ItemId);
-			var instences = this.assemblyRepository.GetActionInstencesByActionClassNames(actionClassNamesToBeRevoked, workflowAssemblyIds);
-			return instences;
+			return this.assemblyRepository.GetActionInstencesByActionClassNames(actionClassNamesToBeRevoked, workflowAssemblyIds);
 		}
 
 		/// <summary>

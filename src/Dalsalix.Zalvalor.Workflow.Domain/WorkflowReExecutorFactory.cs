@@ -93,8 +93,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
 
 			var workflowAssemblies = this.workflowRepository.GetWorkflowAssembliesByWorkflowId(activityToBeExecuted.WorkflowId);
 			var workflowAssemblyIds = workflowAssemblies.Select(wa => wa.ItemId);
-			var instences = this.assemblyRepository.GetActionInstencesByActionClassNames(actionClassNamesToBeExecuted, workflowAssemblyIds);
-			return instences;
+			return this.assemblyRepository.GetActionInstencesByActionClassNames(actionClassNamesToBeExecuted, workflowAssemblyIds);
 		}
 	}
 }
