@@ -91,7 +91,7 @@ namespace Dalsalix.Zalvalor.Workflow.CommandHandlers
 
         private async Task<bool> NotBeAnExistingActivityItemId(string activityItemId, CancellationToken cancellationToken)
         {
-            var activityItemIdExists = await workflowRepository.ActivitytemIdExistsAsync(activityItemId);
+            var activityItemIdExists = await workflowRepository.ActivityItemIdExistsAsync(activityItemId);
             return activityItemIdExists == false;
         }
     }

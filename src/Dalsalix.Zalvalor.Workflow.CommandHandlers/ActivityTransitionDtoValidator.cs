@@ -47,7 +47,7 @@ namespace Dalsalix.Zalvalor.Workflow.CommandHandlers
         /// </summary>
         private async Task<bool> BeAnExistingActivityItemId(string activityId, CancellationToken cancellationToken)
         {
-            return await workflowRepository.ActivitytemIdExistsAsync(activityId);
+            return await workflowRepository.ActivityItemIdExistsAsync(activityId);
         }
     }
 }

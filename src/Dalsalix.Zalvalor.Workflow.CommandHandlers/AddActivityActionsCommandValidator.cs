@@ -118,7 +118,7 @@ namespace Dalsalix.Zalvalor.Workflow.CommandHandlers
 
         private async Task<bool> BeAnExistingActivityItemId(string activityItemId, CancellationToken cancellationToken)
         {
-            return await workflowRepository.ActivitytemIdExistsAsync(activityItemId);
+            return await workflowRepository.ActivityItemIdExistsAsync(activityItemId);
         }
     }
 

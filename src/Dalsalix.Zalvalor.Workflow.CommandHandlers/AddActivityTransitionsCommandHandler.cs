@@ -57,9 +57,9 @@ namespace Dalsalix.Zalvalor.Workflow.CommandHandlers
                 WorkflowId = at.WorkflowId
             });
 
-            var workflowCreated = await activityTransitionDomainService.CreateActivityTransitions(activityTransitions);
+            var activityTransitionsCreated = await activityTransitionDomainService.CreateActivityTransitions(activityTransitions);
 
-            if (!workflowCreated)
+            if (!activityTransitionsCreated)
             {
                 response.SetError("Activity Transitions", "Error creating activity transitions");
             }

@@ -63,9 +63,9 @@ namespace Dalsalix.Zalvalor.Workflow.CommandHandlers
                 return commandResponse;
             }
 
-            var workflowCreated =  await workflowInstenceDomainService.CreateWorkflowInstence(workflowInstence);
+            var workflowInstenceCreated =  await workflowInstenceDomainService.CreateWorkflowInstence(workflowInstence);
 
-            if (!workflowCreated)
+            if (!workflowInstenceCreated)
             {
                 commandResponse.SetError("Workflow Instence", "Error creating workflow instence");
             }

@@ -273,7 +273,7 @@ namespace Dalsalix.Zalvalor.Workflow.CommandHandlers
         /// </summary>
         private async Task<bool> CopyWorkflowInstanceActivityLogs(SubmitWorkflowInstenceCommand command)
         {
-            var workflowInstanceActivityLogs = workflowInstenceActivityLogService.GetWorkflowInstanceLogsByInstnaceId(command.CurrentWorkflowInstanceId);
+            var workflowInstanceActivityLogs = workflowInstenceActivityLogService.GetWorkflowInstanceLogsByInstanceId(command.CurrentWorkflowInstanceId);
             foreach (var workflowInstanceActivityLog in workflowInstanceActivityLogs)
             {
                 // Each copied log gets a fresh id, so creating it adds a new record and leaves the

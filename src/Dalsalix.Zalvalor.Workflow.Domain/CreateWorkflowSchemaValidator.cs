@@ -43,8 +43,8 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
         /// </summary>
         private async Task<bool> NotBeAnExistingWorkflowItemName(string workFlowName, CancellationToken cancellationToken)
         {
-            var workflowItemnNameExists = await workflowRepository.WorkflowItemNameExistsAsync(workFlowName);
-            return !workflowItemnNameExists;
+            var workflowItemNameExists = await workflowRepository.WorkflowItemNameExistsAsync(workFlowName);
+            return !workflowItemNameExists;
         }
 
         private async Task<bool> NotBeAnExistingWorkflowItemId(string workflowItemId, CancellationToken cancellationToken)

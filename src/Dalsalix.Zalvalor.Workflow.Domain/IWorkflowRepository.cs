@@ -21,7 +21,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
         Task<bool> WorkflowItemNameExistsAsync(string workFlowName);
         Task<bool> CreateActivityAsync(Activity activity);
         Task<bool> ActivityNameExistsForWorkflowAsync(string activityName, string workflowId);
-        Task<bool> ActivitytemIdExistsAsync(string activityItemId);
+        Task<bool> ActivityItemIdExistsAsync(string activityItemId);
         Task<bool> CreateActivityActionAsync(ActivityAction activityAction);
         Task<bool> ClassNameExistsForActivityIdAsync(string activityId, string className);
         Task<bool> CreateActivityTransitionAsync(ActivityTransition activityTransition);

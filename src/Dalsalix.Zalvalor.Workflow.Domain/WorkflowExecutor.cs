@@ -106,10 +106,10 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
         /// </summary>
         private bool TransitToNextActivityState(WorkflowInstence workflowInstence)
         {
-            var worlfowActivityTransitions = this.workflowRepository.GetWorkflowActivityTransitions(workflowInstence.CurrentActivityId);
+            var workflowActivityTransitions = this.workflowRepository.GetWorkflowActivityTransitions(workflowInstence.CurrentActivityId);
             // SingleOrDefault throws if two transitions of this activity share the same state
             // value.
-            var activityTransitionToTransitState = worlfowActivityTransitions.SingleOrDefault(wt => wt.State.Value.Equals(workflowInstence.CurrentState.Value, StringComparison.InvariantCultureIgnoreCase));
+            var activityTransitionToTransitState = workflowActivityTransitions.SingleOrDefault(wt => wt.State.Value.Equals(workflowInstence.CurrentState.Value, StringComparison.InvariantCultureIgnoreCase));
             if (activityTransitionToTransitState == null)
             {
                 workflowInstence.CurrentState = Constants.End;

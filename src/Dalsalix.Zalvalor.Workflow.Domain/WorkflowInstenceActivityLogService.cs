@@ -23,7 +23,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
         /// <summary>
         /// Logs come straight from the repository; no filtering or ordering is applied here.
         /// </summary>
-        public IEnumerable<WorkflowInstanceActivityLog> GetWorkflowInstanceLogsByInstnaceId(string workflowInstanceId)
+        public IEnumerable<WorkflowInstanceActivityLog> GetWorkflowInstanceLogsByInstanceId(string workflowInstanceId)
         {
             return workflowRepository.GetWorkflowInstanceActivityLogsByInstanceId(workflowInstanceId);
         }

@@ -103,7 +103,7 @@ namespace Dalsalix.Zalvalor.Workflow.Repository
 
         public Task<bool> ActivityNameExistsForWorkflowAsync(string activityName, string workflowId) => Task.FromResult(Read<Activity>().Any(a => a.WorkflowId == workflowId && string.Equals(a.ActivityName, activityName, StringComparison.InvariantCultureIgnoreCase)));
 
-        public Task<bool> ActivitytemIdExistsAsync(string activityItemId) => Task.FromResult(Read<Activity>().Any(a => a.ItemId == activityItemId));
+        public Task<bool> ActivityItemIdExistsAsync(string activityItemId) => Task.FromResult(Read<Activity>().Any(a => a.ItemId == activityItemId));
 
         public Task<bool> CreateActivityActionAsync(ActivityAction activityAction) => Task.FromResult(Insert(new[] { activityAction }));
 
