@@ -238,9 +238,8 @@ namespace Dalsalix.Zalvalor.Workflow.Infrastructure
             entity["ItemId"] = entityDataContext.ItemId;
             entity["Language"] = entityDataContext.Language;
             modifiedWithEntityRequiredProperties = JsonConvert.SerializeObject(entity);
-            KeyValuePair<string, object> dataContexts = new KeyValuePair<string, object>(entityDataContext.ItemId, entityDataContext);
             // Keyed by the new item id; lookups elsewhere match on EntityName, not on this key.
-            workflowExecutionContext.DataContext.Add(dataContexts);
+            workflowExecutionContext.DataContext.Add(new KeyValuePair<string, object>(entityDataContext.ItemId, entityDataContext));
             return entityDataContext;
         }
 
@@ -258,15 +257,7 @@ namespace Dalsalix.Zalvalor.Workflow.Infrastructure
 
             foreach (var prop in props)
             {
-                bool matchFound = oldObjectInstence[prop.Name] != null;
-                if (!matchFound)
-                {
-                    oldObjectInstence[prop.Name] = prop.Value;
-                }
-                else
-                {
-                    oldObjectInstence[prop.Name] = prop.Value;
-                }
+                oldObjectInstence[prop.Name] = prop.Value;
             }
 
             return JsonConvert.SerializeObject(oldObjectInstence);
@@ -285,15 +276,7 @@ namespace Dalsalix.Zalvalor.Workflow.Infrastructure
 
             foreach (var prop in props)
             {
-                bool matchFound = oldObjectInstence[prop.Name] != null;
-                if (!matchFound)
-                {
-                    oldObjectInstence[prop.Name] = null;
-                }
-                else
-                {
-                    oldObjectInstence[prop.Name] = null;
-                }
+                oldObjectInstence[prop.Name] = null;
             }
 
             return JsonConvert.SerializeObject(oldObjectInstence);
