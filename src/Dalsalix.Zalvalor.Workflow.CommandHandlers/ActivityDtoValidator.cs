@@ -34,7 +34,6 @@ namespace Dalsalix.Zalvalor.Workflow.CommandHandlers
             // Null or empty role arrays are stopped here, so the role lookup below only ever sees
             // a non-empty array.
             RuleFor(w => w.RolesRequireToExecute).Cascade(CascadeMode.StopOnFirstFailure)
-                .Cascade(CascadeMode.StopOnFirstFailure)
                 .NotNull()
                 .NotEmpty().WithMessage("Roles allowed to execute is require")
                 .MustAsync(BeValidAgainstExecutorsRequireRole).WithMessage("One or more of the roles are invalid");

@@ -30,7 +30,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
         /// lookups below.
         /// </summary>
         Task<WorkflowInstanceActivityLog> GetWorkflowInstanceActivityLog(string activityId, string workflowInstanceId);
-        IEnumerable<ActivityAction> GetActivityActionsByActivityIdAsync(string activityId);
+        IEnumerable<ActivityAction> GetActivityActionsByActivityId(string activityId);
         Task<bool> WorkflowInstenceExistsAsync(string workflowInstenceId);
         Task<bool> CreateWorkflowInstenceAsync(WorkflowInstence workflowInstence);
         Task<bool> ActivityActionItemIdExistsAsync(string activityActionItemId);

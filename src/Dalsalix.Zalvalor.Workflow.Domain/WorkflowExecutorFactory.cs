@@ -74,7 +74,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
         private IEnumerable<IActivityAction> GetActionInstencesToBeExecuted(Activity activityToBeExecuted)
         {
             // Deferred query: the Any check and the assembly lookup each enumerate it again.
-            var actionsToBeExecuted = this.workflowRepository.GetActivityActionsByActivityIdAsync(activityToBeExecuted.ItemId).OrderBy(a => a.Order).Select(aa => aa.ActionClassName);
+            var actionsToBeExecuted = this.workflowRepository.GetActivityActionsByActivityId(activityToBeExecuted.ItemId).OrderBy(a => a.Order).Select(aa => aa.ActionClassName);
             if (!actionsToBeExecuted.Any())
             {
                 // An activity without actions is a configuration error and fails before an

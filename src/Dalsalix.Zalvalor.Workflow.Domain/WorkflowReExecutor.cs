@@ -171,9 +171,9 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
 			return executionResult;
 		}
 
-		private System.Collections.Generic.IEnumerable<IActivityAction> GetActionInstencesToBeRevoked(string activityId, string workflowId)
+		private IEnumerable<IActivityAction> GetActionInstencesToBeRevoked(string activityId, string workflowId)
 		{
-			var activityActions = this.workflowRepository.GetActivityActionsByActivityIdAsync(activityId);
+			var activityActions = this.workflowRepository.GetActivityActionsByActivityId(activityId);
 			var actionClassNamesToBeRevoked = activityActions.OrderBy(a => a.Order).Select(aa => aa.ActionClassName);
 			var workflowAssemblies = this.workflowRepository.GetWorkflowAssembliesByWorkflowId(workflowId);
 			var workflowAssemblyIds = workflowAssemblies.Select(wa => wa.ItemId);

@@ -80,7 +80,7 @@ namespace Dalsalix.Zalvalor.Workflow.Domain
 		/// </summary>
 		private System.Collections.Generic.IEnumerable<IActivityAction> GetActionInstencesToBeExecuted(Activity activityToBeExecuted)
 		{
-			var activityActions = this.workflowRepository.GetActivityActionsByActivityIdAsync(activityToBeExecuted.ItemId);
+			var activityActions = this.workflowRepository.GetActivityActionsByActivityId(activityToBeExecuted.ItemId);
 
 			var actionClassNamesToBeExecuted = activityActions.OrderBy(a => a.Order).Select(aa => aa.ActionClassName);
 

@@ -113,7 +113,7 @@ namespace Dalsalix.Zalvalor.Workflow.Repository
 
         public Task<WorkflowInstanceActivityLog> GetWorkflowInstanceActivityLog(string activityId, string workflowInstanceId) => Task.FromResult(Log(workflowInstanceId, activityId));
 
-        public IEnumerable<ActivityAction> GetActivityActionsByActivityIdAsync(string activityId) => Read<ActivityAction>().Where(a => a.ActivityId == activityId).ToList();
+        public IEnumerable<ActivityAction> GetActivityActionsByActivityId(string activityId) => Read<ActivityAction>().Where(a => a.ActivityId == activityId).ToList();
 
         public Task<bool> WorkflowInstenceExistsAsync(string workflowInstenceId) => Task.FromResult(Read<WorkflowInstence>().Any(i => i.ItemId == workflowInstenceId));
 

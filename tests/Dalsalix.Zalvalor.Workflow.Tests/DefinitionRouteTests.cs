@@ -58,7 +58,7 @@ namespace Dalsalix.Zalvalor.Workflow.Tests
             Service.Refused(await definition.AddActions("unknown", "SamplePlugin.DecisionAction"), "Activity item id does not exist");
             Service.Accepted(await definition.AddActions("review", "SamplePlugin.DecisionAction"));
             Service.Accepted(await definition.AddActions("record", Definition.PdsActivityAction));
-            Assert.Equal("SamplePlugin.DecisionAction", Service.Repository.GetActivityActionsByActivityIdAsync(definition.Id("review")).Single().ActionClassName);
+            Assert.Equal("SamplePlugin.DecisionAction", Service.Repository.GetActivityActionsByActivityId(definition.Id("review")).Single().ActionClassName);
         }
 
         [Fact]
