@@ -1,7 +1,6 @@
 using FluentValidation.Results;
 using Dalsalix.Zalvalor.Workflow.Infrastructure;
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
